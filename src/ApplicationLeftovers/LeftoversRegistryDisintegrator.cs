@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Alvario.Modules.Uninstall.Explorer;
+using Alvario.Common.RegistryUtilities;
+using System.Threading;
+using System.IO;
+using Logging = Alvario.Modules.Logging.Loggers;
+using Alvario.Modules.Uninstall.ProgramLeftovers;
+using Alvario.Common.Uninstall.Leftovers;
+using Alvario.Infrastructure.Uninstall.Interfaces;
+using Alvario.Modules.Uninstall.Exceptions;
+using Microsoft.Win32;
+
+namespace Alvario.Modules.Uninstall.ApplicationLeftovers
+{
+    /// <summary>
+    /// Deletes checked registry leftovers, records them in the result and removes parent keys that
+    /// become empty.
+    /// </summary>
+    public class LeftoversRegistryDisintegrator
+    {
+        public Task<LeftoversDisintegratorResult> Remove(List<ILeftoverItemHierarchicalModel> installedProgramViewModel, CancellationToken cancellationToken)
+        {
+            // The token is not passed to StartNew, so the task always starts and cancellation is
+            // seen only inside RemoveLeftovers.
+            return Task<LeftoversDisintegratorResult>.Factory.StartNew(() => RemoveLeftovers(installedProgramViewModel, cancellationToken));
+        }
+
+        public LeftoversDisintegratorResult RemoveLeftovers(List<ILeftoverItemHierarchicalModel> installedProgramViewModel, CancellationToken cancellationToken)
+        {
+            LeftoversDisintegratorResult explorerLeftoversResult = new LeftoversDisintegratorResult();
+            try
+            {
+                foreach (ILeftoverItemHierarchicalModel rootItem in installedProgramViewModel)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (rootItem.TrashType != TrashType.Registry)
+                        continue;
+
+                    rootItem.RemoveLeftover(item =>
+                    {
+                        // Thrown outside the inner try, so cancellation is not swallowed per item
+                        // and ends the whole run.
+                        cancellationToken.ThrowIfCancellationRequested();
+                        if (!(item is ProgramLeftoversHierarchicalModel leftoversHierarchicalModel))
+                            return;
+
+                        try
+                        {
+                            // A null IsChecked, the partly checked state, counts as unchecked.
+                            // Only true leads to deletion.
+                            if (!item.IsChecked.HasValue || !item.IsChecked.Value)
+                                return;
+
+                            bool result = RemoveLeftover(leftoversHierarchicalModel, explorerLeftoversResult);
+                        }
+                        catch (Exception exception)
+                        {
+                            Logging.LoggerBase<Logging.LoggersUm>.Current.LogError("RemoveLeftovers", exception);
+                        }
+                    });
+                }
+            }
+            catch (Exception exception)
+            {
+                // Any exception raised once cancellation is requested is reported as Interrupted,
+                // even if it is not an OperationCanceledException.
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    Logging.LoggerBase<Logging.LoggersUm>.Current.LogError("RemoveLeftovers", exception);
+                    explorerLeftoversResult.TaskResult = TaskResult.Interrupted;
+                    return explorerLeftoversResult;
+                }
+                else
+                {
+                    Logging.LoggerBase<Logging.LoggersUm>.Current.LogError("RemoveLeftovers", exception);
+                    explorerLeftoversResult.TaskResult = TaskResult.Error;
+                    return explorerLeftoversResult;
+                }
+            }
+
+            // Completed is reported even if some items failed. Those failures are only logged.
+            explorerLeftoversResult.TaskResult = TaskResult.Completed;
+            return explorerLeftoversResult;
+        }
+
+        /// <summary>
+        /// Finds parent path in the registry for a key or a value.
+        /// </summary>
+        protected string GetParentPath(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return null;
+
+            var idx = path.LastIndexOf('\\');
+
+            // A path with no backslash, or one only at index 0, has no parent. This ends the
+            // upward walk at the hive, e.g. "HKEY_CURRENT_USER\Software" gives
+            // "HKEY_CURRENT_USER", which gives null.
+            if (idx > 0)
+                return path.Substring(0, idx);
+            else
+                return null;
+        }
+
+        private bool DeleteKey(string keyName)
+        {
+            // keyName is passed by ref. The calls that follow use it relative to basekey.
+            RegistryKey basekey = RegistryHelper.GetKeyAndSubkey(ref keyName);
+
+            RegistryKey regKey = basekey.OpenSubKey(keyName);
+            if (regKey != null)
+            {
+                string[] subKeys = regKey.GetSubKeyNames();
+
+                // DeleteSubKey throws when child keys exist, so keys with children need
+                // DeleteSubKeyTree.
+                if (subKeys.Length > 0)
+                {
+                    try
+                    {
+                        basekey.DeleteSubKeyTree(keyName);
+                        return true;
+                    }
+                    catch
+                    {
+                    }
+                }
+                else
+                {
+                    try
+                    {
+                        basekey.DeleteSubKey(keyName);
+                        return true;
+                    }
+                    catch
+                    {
+                    }
+                }
+                regKey.Close();
+            }
+
+            basekey.Close();
+            return false;
+        }
+
+        private bool DeleteValue(string keyName, string value)
+        {
+            if (string.IsNullOrEmpty(keyName)) return false;
+            if (string.IsNullOrEmpty(value)) return false;
+
+            // "(Default)" is the display name of the unnamed default value, which is deleted by
+            // passing an empty name.
+            if (value.Equals("(Default)", StringComparison.OrdinalIgnoreCase))
+                value = string.Empty;
+
+            RegistryKey basekey = RegistryHelper.GetKeyAndSubkey(ref keyName);
+            // Must be opened writable for DeleteValue.
+            RegistryKey regKey = basekey.OpenSubKey(keyName, true);
+            if (regKey != null)
+            {
+
+                try
+                {
+                    regKey.DeleteValue(value);
+                    return true;
+                }
+                catch
+                {
+                }
+
+                regKey.Close();
+            }
+            basekey.Close();
+            return false;
+        }
+
+        private bool RemoveLeftover(ProgramLeftoversHierarchicalModel leftoversHierarchicalModel, LeftoversDisintegratorResult explorerLeftoversResult)
+        {
+            if (!leftoversHierarchicalModel.IsChecked.HasValue || !leftoversHierarchicalModel.IsChecked.Value)
+                return false;
+
+            try
+            {
+                string tracingMark = leftoversHierarchicalModel.Id.IsFromTrace ? "(Traced) " : string.Empty;
+
+                if (leftoversHierarchicalModel.TrashType == TrashType.RegistryValue)
+                {
+                    if (RegistryHelper.RegistryValueExists(
+                        leftoversHierarchicalModel.Id.Path,
+                        leftoversHierarchicalModel.Id.ValueName))
+                    {
+                        var removingResult = DeleteValue(leftoversHierarchicalModel.Id.Path, leftoversHierarchicalModel.Id.ValueName);
+                        // Recorded and logged as removed whatever DeleteValue returned.
+                        explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                        Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
+                                $@"Removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}""");
+                        // The value name is appended so that GetParentPath yields the value's own
+                        // key, and that key is deleted if the value was its last entry.
+                        TryDeleteParentIfEmpty($@"{leftoversHierarchicalModel.Id.Path}\{leftoversHierarchicalModel.Id.ValueName}", explorerLeftoversResult);
+                        return true;
+                    }
+                }
+                else if (leftoversHierarchicalModel.TrashType == TrashType.RegistryKey)
+                {
+                    // Traced keys are deleted only when empty. Other keys are deleted with their
+                    // whole subtree.
+                    if ((!leftoversHierarchicalModel.Id.IsFromTrace && RegistryHelper.RegistryKeyExists(leftoversHierarchicalModel.Id.Path)) ||
+                        (leftoversHierarchicalModel.Id.IsFromTrace && RegistryHelper.RegistryKeyExists(leftoversHierarchicalModel.Id.Path) && RegistryHelper.RegistryKeyIsEmpty(leftoversHierarchicalModel.Id.Path)))
+                    {
+                        var removingResult = DeleteKey(leftoversHierarchicalModel.Id.Path);
+                        explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                        Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
+                                $@"Removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}""");
+                        TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, explorerLeftoversResult);
+                        return true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.LoggerBase<Logging.LoggersUm>.Current.LogError($@"Error in RemoveLeftover().", ex);
+
+                string tracingMark = leftoversHierarchicalModel.Id.IsFromTrace ? "(Traced) " : string.Empty;
+
+                // Only File and Folder types get a "NOT removed" line. Registry types are logged
+                // only through LogError above. The item is added to the result either way.
+                switch (leftoversHierarchicalModel.TrashType)
+                {
+                    case TrashType.File:
+                        Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
+                            $@"NOT removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}"" ""{ex.Message}"
+                            );
+                        break;
+                    case TrashType.Folder:
+                        Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
+                            $@"NOT removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}"" ""{ex.Message}"
+                            );
+                        break;
+                    default:
+                        break;
+                }
+
+                explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                return false;
+            }
+
+            // Reached when the value or key no longer exists, or when a traced key is not empty.
+            return false;
+        }
+
+        /// <summary>
+        /// Deletes ancestors upward while they exist and are empty, adding each one to the result.
+        /// The walk stops at the first non-empty or missing key, at the hive, or silently on any
+        /// exception.
+        /// </summary>
+        private void TryDeleteParentIfEmpty(string path, LeftoversDisintegratorResult explorerLeftoversResult)
+        {
+            try
+            {
+                var parentPath = GetParentPath(path);
+                if (!string.IsNullOrEmpty(parentPath))
+                {
+                    if (RegistryHelper.RegistryKeyExists(parentPath))
+                    {
+                        if (RegistryHelper.RegistryKeyIsEmpty(parentPath))
+                        {
+                            var result = DeleteKey(parentPath);
+                            explorerLeftoversResult.ProgramLeftovers.Add(new ProgramLeftoversHierarchicalModel(TrashType.RegistryKey, new LeftoverItemModel(parentPath, parentPath, false, null)));
+
+                            Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
+                                    $@"Removed: {parentPath}"
+                                    );
+                            TryDeleteParentIfEmpty(parentPath, explorerLeftoversResult);
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+    }
+}
