@@ -1,8 +1,6 @@
 using Alvario.Common.Uninstall.Leftovers;
 using Alvario.Modules.Uninstall.Data;
-using Alvario.Modules.Uninstall.Exceptions;
 using Alvario.Infrastructure.Uninstall.Interfaces;
-using Alvario.Modules.Uninstall.Models;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

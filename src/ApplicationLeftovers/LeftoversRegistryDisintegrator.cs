@@ -5,15 +5,16 @@ using Alvario.Modules.Uninstall.Explorer;
 using Alvario.Common.RegistryUtilities;
 using System.Threading;
 using System.IO;
-using Logging = Alvario.Modules.Logging.Loggers;
 using Alvario.Modules.Uninstall.ProgramLeftovers;
 using Alvario.Common.Uninstall.Leftovers;
 using Alvario.Infrastructure.Uninstall.Interfaces;
-using Alvario.Modules.Uninstall.Exceptions;
 using Microsoft.Win32;
 
 namespace Alvario.Modules.Uninstall.ApplicationLeftovers
 {
+    // Inside the namespace, so that Logging names this alias and not the namespace Alvario.Modules.Logging.
+    using Logging = Alvario.Modules.Logging.Loggers;
+
     /// <summary>
     /// Deletes checked registry leftovers, records them in the result and removes parent keys that
     /// become empty.

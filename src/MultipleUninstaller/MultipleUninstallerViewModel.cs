@@ -1,4 +1,3 @@
-using CleanMyPC.Common.Interfaces;
 using Alvario.Common;
 using Alvario.Common.DispatherUtilities;
 using Alvario.Common.Interfaces;
@@ -17,6 +16,7 @@ using Alvario.Modules.Uninstall.Explorer;
 using Alvario.Modules.Uninstall.InstalledApplication;
 using Alvario.Modules.Uninstall.MultipleUninstaller.Analytics;
 using Alvario.Modules.Uninstall.ProgramLeftovers;
+using Alvario.Modules.Uninstall.UninstallersLoadings.Analytics;
 using Alvario.Modules.Uninstall.Utilities;
 using System;
 using System.Collections.Generic;

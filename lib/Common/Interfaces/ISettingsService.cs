@@ -1,0 +1,8 @@
+namespace Alvario.Common.Interfaces;
+
+using Infrastructure.Interfaces;
+
+public interface ISettingsService
+{
+    IUserSettings GetUserSettings();
+}

@@ -1,0 +1,8 @@
+namespace Alvario.Infrastructure.Interfaces;
+
+public interface IController
+{
+    void Initialize();
+
+    void Run();
+}

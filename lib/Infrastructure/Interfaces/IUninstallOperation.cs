@@ -1,0 +1,5 @@
+namespace Alvario.Infrastructure.Interfaces;
+
+public interface IUninstallOperation
+{
+}

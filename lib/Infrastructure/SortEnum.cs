@@ -1,0 +1,7 @@
+namespace Alvario.Infrastructure;
+
+public enum SortEnum
+{
+    ByAscending,
+    ByDescending
+}

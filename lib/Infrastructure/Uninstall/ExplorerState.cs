@@ -1,0 +1,9 @@
+namespace Alvario.Infrastructure.Uninstall;
+
+public enum ExplorerState
+{
+    None,
+    GetInstalledProgramRangeCompleted,
+    RemoveUninstallObjectRangeCompleted,
+    ScanCompleted
+}

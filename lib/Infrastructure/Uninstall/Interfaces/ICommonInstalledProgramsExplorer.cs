@@ -1,0 +1,5 @@
+namespace Alvario.Infrastructure.Uninstall.Interfaces;
+
+public interface ICommonInstalledProgramsExplorer : IInstalledProgramsExplorer
+{
+}

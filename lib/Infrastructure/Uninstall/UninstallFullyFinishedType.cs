@@ -1,0 +1,8 @@
+namespace Alvario.Infrastructure.Uninstall;
+
+public enum UninstallFullyFinishedType
+{
+    JustOpenUninstaller,
+    InformationFromTraceUsed,
+    BothLeftoversWithNewMarketDash
+}

@@ -1,0 +1,8 @@
+namespace Alvario.Infrastructure.Uninstall;
+
+public enum UninstallProgressBarType
+{
+    None,
+    Quick,
+    MarketDash
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Alvario.Modules.Uninstall.Explorer
+{
+    public class UninstallObjectEventArgs : EventArgs
+    {
+    }
+}
