@@ -49,17 +49,21 @@ namespace Alvario.Modules.Uninstall.Explorer
                         lastScan = this.installedPrograms.ToList();
                     }
 
-                    if (lastScan.Count > 0)
-                        this.Raise(ExplorerState.GetInstalledProgramRangeCompleted, sesionId, lastScan);
-
                     var scan = ScanWin32Programs().Concat(ScanWinStorePrograms())
                         .GroupBy(program => new { program.Id, program.Name })
                         .Select(group => group.First())
                         .ToList();
 
+                    // The programs of the last scan that are gone go first, and the rest of it after: the
+                    // view model shows a list on its own threads, and would show a program again that
+                    // it was told to remove before it was shown.
                     var removed = lastScan.Where(program => !scan.Any(item => IsSameProgram(item, program))).ToList();
                     if (removed.Count > 0)
                         this.Raise(ExplorerState.RemoveUninstallObjectRangeCompleted, sesionId, removed);
+
+                    lastScan.RemoveAll(removed.Contains);
+                    if (lastScan.Count > 0)
+                        this.Raise(ExplorerState.GetInstalledProgramRangeCompleted, sesionId, lastScan);
 
                     var added = scan.Where(program => !lastScan.Any(item => IsSameProgram(item, program))).ToList();
                     if (added.Count > 0)
