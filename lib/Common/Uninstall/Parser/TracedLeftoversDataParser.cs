@@ -2,6 +2,7 @@ namespace Alvario.Common.Uninstall.Parser;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 using Data;
@@ -25,7 +26,39 @@ public abstract class TracedLeftoversDataParser
 
     public abstract List<ILeftoverItemModel> GetTracedInfo();
 
-    public abstract List<ILeftoverItemModel> ValidateItems(IEnumerable<ILeftoverItemModel> items);
+    /// <summary>
+    /// The items that exist.
+    /// </summary>
+    public List<ILeftoverItemModel> ValidateItems(IEnumerable<ILeftoverItemModel> items)
+    {
+        return items.Where(item =>
+        {
+            this.CancellationToken.ThrowIfCancellationRequested();
+            return this.Exists(item);
+        }).ToList();
+    }
 
-    public abstract List<ILeftoverItemModel> PopulateTracedChilds(IEnumerable<ILeftoverItemModel> items);
+    /// <summary>
+    /// The items, then what lies below them (not traced), each once.
+    /// </summary>
+    public List<ILeftoverItemModel> PopulateTracedChilds(IEnumerable<ILeftoverItemModel> items)
+    {
+        var tracedItems = items.ToList();
+        var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var result = new List<ILeftoverItemModel>();
+        foreach (var item in tracedItems.Concat(tracedItems.SelectMany(this.GetChilds)))
+        {
+            this.CancellationToken.ThrowIfCancellationRequested();
+            if (ids.Add(item.Id))
+            {
+                result.Add(item);
+            }
+        }
+
+        return result;
+    }
+
+    protected abstract bool Exists(ILeftoverItemModel item);
+
+    protected abstract IEnumerable<ILeftoverItemModel> GetChilds(ILeftoverItemModel item);
 }
