@@ -1,47 +1,38 @@
 // Stand-in for PowerShell and the Store's package manager under Mono: the objects a command gives back.
-using System.Collections;
-using System.Linq;
+using System.Collections.Generic;
 
 namespace System.Management.Automation
 {
     public class PSObject
     {
-        internal PSObject(PSPropertyInfo[] properties)
+        internal PSObject(Dictionary<string, object> values)
         {
-            this.Properties = new PSMemberInfoCollection(properties);
+            this.Properties = new PSMemberInfoCollection(values);
         }
 
         public PSMemberInfoCollection Properties { get; }
-
-        public override string ToString() => this.Properties["Name"]?.Value?.ToString() ?? string.Empty;
     }
 
     /// <summary>The properties of a PSObject; the indexer gives null for a name it does not have, as PowerShell does.</summary>
-    public class PSMemberInfoCollection : IEnumerable
+    public class PSMemberInfoCollection
     {
-        private readonly PSPropertyInfo[] properties;
+        private readonly Dictionary<string, object> values;
 
-        internal PSMemberInfoCollection(PSPropertyInfo[] properties)
+        internal PSMemberInfoCollection(Dictionary<string, object> values)
         {
-            this.properties = properties;
+            this.values = new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase);
         }
 
-        public PSPropertyInfo? this[string name] =>
-            this.properties.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        public IEnumerator GetEnumerator() => this.properties.GetEnumerator();
+        public PSPropertyInfo? this[string name] => this.values.TryGetValue(name, out var value) ? new PSPropertyInfo(value) : null;
     }
 
     public class PSPropertyInfo
     {
-        internal PSPropertyInfo(string name, object? value)
+        internal PSPropertyInfo(object value)
         {
-            this.Name = name;
             this.Value = value;
         }
 
-        public string Name { get; }
-
-        public object? Value { get; }
+        public object Value { get; }
     }
 }

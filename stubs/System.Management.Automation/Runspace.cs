@@ -16,10 +16,6 @@ namespace System.Management.Automation.Runspaces
         {
         }
 
-        public void Close()
-        {
-        }
-
         public void Dispose()
         {
         }

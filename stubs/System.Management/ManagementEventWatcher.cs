@@ -5,23 +5,19 @@ using System.Threading;
 
 namespace System.Management
 {
-    /// <summary>A WQL event query; only the class name and the polling interval are used.</summary>
+    /// <summary>A WQL event query; the condition is not evaluated: every process counts, as with "TargetInstance ISA 'Win32_Process'".</summary>
     public class WqlEventQuery
     {
         public WqlEventQuery(string eventClassName, TimeSpan withinInterval, string condition)
         {
             this.EventClassName = eventClassName;
             this.WithinInterval = withinInterval;
-            this.Condition = condition;
         }
 
         /// <summary>"__InstanceCreationEvent" or "__InstanceDeletionEvent".</summary>
-        public string EventClassName { get; }
+        internal string EventClassName { get; }
 
-        public TimeSpan WithinInterval { get; }
-
-        /// <summary>Kept but not evaluated: every process counts, as with "TargetInstance ISA 'Win32_Process'".</summary>
-        public string Condition { get; }
+        internal TimeSpan WithinInterval { get; }
     }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
@@ -37,79 +33,43 @@ namespace System.Management
     }
 
     /// <summary>
-    /// Polls the running processes every WithinInterval on a background thread and raises EventArrived
-    /// once for each process that appeared (__InstanceCreationEvent) or ended (__InstanceDeletionEvent)
-    /// since the previous poll. The poll made by Start only records the baseline.
+    /// Polls the running processes every WithinInterval on a background thread and raises EventArrived once for
+    /// each process that appeared (__InstanceCreationEvent) or ended (__InstanceDeletionEvent) since the previous
+    /// poll, as WMI's polling does: a process that starts and ends between two polls is not seen. Start takes the
+    /// baseline.
     /// </summary>
     public class ManagementEventWatcher : IDisposable
     {
-        /// <summary>How long Stop waits for an event handler that is still running.</summary>
-        private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(2);
-
-        private readonly object sync = new object();
+        private readonly WqlEventQuery query;
         private Thread? thread;
         private ManualResetEvent? stopSignal;
 
         public ManagementEventWatcher(WqlEventQuery query)
         {
-            this.Query = query ?? throw new ArgumentNullException(nameof(query));
+            this.query = query;
         }
 
         public event EventArrivedEventHandler? EventArrived;
 
-        public WqlEventQuery Query { get; }
-
         public void Start()
         {
-            bool creation = this.Query.EventClassName == "__InstanceCreationEvent";
-            if (!creation && this.Query.EventClassName != "__InstanceDeletionEvent")
-            {
-                throw new NotSupportedException("Only __InstanceCreationEvent and __InstanceDeletionEvent of processes are supported: " + this.Query.EventClassName);
-            }
-
-            lock (this.sync)
-            {
-                if (this.thread != null)
-                {
-                    return;
-                }
-
-                var baseline = ProcessSnapshot.Take();
-                var signal = new ManualResetEvent(false);
-                this.stopSignal = signal;
-                this.thread = new Thread(() => this.Poll(baseline, creation, signal))
-                {
-                    IsBackground = true,
-                    Name = "ManagementEventWatcher " + this.Query.EventClassName
-                };
-                this.thread.Start();
-            }
+            var baseline = ProcessSnapshot.Take();
+            var signal = this.stopSignal = new ManualResetEvent(false);
+            this.thread = new Thread(() => this.Poll(baseline, signal)) { IsBackground = true };
+            this.thread.Start();
         }
 
-        /// <summary>
-        /// Stops polling. No handler is called after this returns, except one already running, which
-        /// is waited for a short while (not at all when Stop is called from a handler).
-        /// </summary>
+        /// <summary>Stops polling, waiting a short while for a handler that is still running.</summary>
         public void Stop()
         {
-            Thread? stopped;
-            lock (this.sync)
+            if (this.thread == null)
             {
-                stopped = this.thread;
-                if (stopped == null)
-                {
-                    return;
-                }
-
-                this.stopSignal!.Set();
-                this.thread = null;
-                this.stopSignal = null;
+                return;
             }
 
-            if (stopped != Thread.CurrentThread)
-            {
-                stopped.Join(StopTimeout);
-            }
+            this.stopSignal!.Set();
+            this.thread.Join(TimeSpan.FromSeconds(2));
+            this.thread = null;
         }
 
         public void Dispose()
@@ -117,44 +77,38 @@ namespace System.Management
             this.Stop();
         }
 
-        private void Poll(Dictionary<int, ProcessInfo> previous, bool creation, ManualResetEvent stopSignal)
+        private void Poll(Dictionary<int, ProcessInfo> previous, ManualResetEvent stopSignal)
         {
-            var interval = this.Query.WithinInterval > TimeSpan.Zero ? this.Query.WithinInterval : TimeSpan.FromSeconds(1);
+            var creation = this.query.EventClassName == "__InstanceCreationEvent";
             using (stopSignal)
             {
-                while (!stopSignal.WaitOne(interval))
+                while (!stopSignal.WaitOne(this.query.WithinInterval))
                 {
                     var current = ProcessSnapshot.Take();
-                    // Oldest first, so that a parent's creation is raised before its children's. A pid
-                    // that now names another process (another start time) counts as ended and new.
+                    // Oldest first, so that a parent's creation is raised before its children's. A pid that now
+                    // names another process (another start time) counts as ended and new.
                     var changed = (creation
                             ? current.Values.Where(p => !previous.TryGetValue(p.Id, out var old) || old.StartTime != p.StartTime)
                             : previous.Values.Where(p => !current.TryGetValue(p.Id, out var now) || now.StartTime != p.StartTime))
                         .OrderBy(p => p.StartTime).ThenBy(p => p.Id).ToList();
                     previous = current;
 
-                    foreach (var process in changed)
+                    foreach (var process in changed.TakeWhile(p => !stopSignal.WaitOne(0)))
                     {
-                        if (stopSignal.WaitOne(0))
-                        {
-                            return;
-                        }
-
-                        this.Raise(process, creation);
+                        this.Raise(process);
                     }
                 }
             }
         }
 
-        private void Raise(ProcessInfo process, bool creation)
+        private void Raise(ProcessInfo process)
         {
-            var properties = new PropertyDataCollection(new[]
+            var newEvent = new ManagementBaseObject(new Dictionary<string, object>
             {
-                new PropertyData("ProcessID", (uint)process.Id),
-                new PropertyData("ProcessName", process.Name),
-                new PropertyData("ParentProcessID", (uint)process.ParentId),
+                ["ProcessID"] = (uint)process.Id,
+                ["ProcessName"] = process.Name,
+                ["ParentProcessID"] = (uint)process.ParentId,
             });
-            var newEvent = new ManagementBaseObject(properties);
             try
             {
                 this.EventArrived?.Invoke(this, new EventArrivedEventArgs(newEvent));
