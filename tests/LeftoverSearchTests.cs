@@ -185,13 +185,12 @@ public class LeftoverSearchTests : IDisposable
     {
         if (this.entityIds.Count > 0)
         {
-            bool empty;
-            using (var db = new LiteDatabase(DbFile))
+            var empty = false;
+            UseDatabase(collection =>
             {
-                var collection = db.GetCollection<ApplicationDataEntity>("ApplicationsData");
                 this.entityIds.ForEach(id => collection.Delete(id));
                 empty = collection.Count() == 0;
-            }
+            });
 
             if (empty && this.dbFolderCreated)
             {
@@ -298,10 +297,18 @@ public class LeftoverSearchTests : IDisposable
             Directory.CreateDirectory(DbFolder);
         }
 
-        using (var db = new LiteDatabase(DbFile))
+        UseDatabase(collection => this.entityIds.AddRange(entities.Select(entity => collection.Insert(entity))));
+    }
+
+    /// <summary>
+    /// Through one stream: under Mono, LiteDB fails to move its -log file into the database file.
+    /// </summary>
+    private static void UseDatabase(Action<ILiteCollection<ApplicationDataEntity>> action)
+    {
+        using (var stream = new FileStream(DbFile, FileMode.OpenOrCreate))
+        using (var db = new LiteDatabase(stream))
         {
-            var collection = db.GetCollection<ApplicationDataEntity>("ApplicationsData");
-            this.entityIds.AddRange(entities.Select(entity => collection.Insert(entity)));
+            action(db.GetCollection<ApplicationDataEntity>("ApplicationsData"));
         }
     }
 }
