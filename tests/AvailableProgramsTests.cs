@@ -149,12 +149,21 @@ namespace Alvario.Modules.Uninstall.Tests
         public void RemoveUninstallObjectRangeDropsProgramsFromTheViewAndTheFile()
         {
             this.WriteEntry(Registry.CurrentUser, UninstallKey, "Removed", new Dictionary<string, object> { ["DisplayName"] = $"{this.id} Removed" });
-            var removed = this.Refresh().Single(program => program.Name == $"{this.id} Removed").InstalledProgramModel;
+            this.WriteEntry(Registry.CurrentUser, UninstallKey, "Kept", new Dictionary<string, object> { ["DisplayName"] = $"{this.id} Kept" });
+            Directory.CreateDirectory(Path.Combine(this.windowsApps, $"{this.id}.Store_1.0.0.0_x64__8wekyb3d8bbwe"));
+            var programs = this.Refresh();
+            var removed = programs.Single(program => program.Name == $"{this.id} Removed").InstalledProgramModel;
+            var store = programs.Single(program => program.Name == $"{this.id}.Store").InstalledProgramModel;
             var availablePrograms = this.container.Resolve<IAvailableProgramsViewModel>();
+            var reported = new List<long>();
+            availablePrograms.UninstallCompleted += (sender, e) => reported.Add(e.Count);
 
-            availablePrograms.RemoveUninstallObjectRange(1, new List<IInstalledProgramModel> { removed });
+            availablePrograms.RemoveUninstallObjectRange(1, new List<IInstalledProgramModel> { removed, store });
 
-            Assert.DoesNotContain(this.View(), program => program.Name == removed.Name);
+            var view = this.View();
+            Assert.DoesNotContain(view, program => program.Name == removed.Name || program.Name == store.Name);
+            Assert.Contains(view, program => program.Name == $"{this.id} Kept");
+            Assert.Equal(new long[] { view.Count }, reported);
             Assert.DoesNotContain(removed.Name, File.ReadAllText(InstalledProgramsExplorer.ListFile));
         }
 

@@ -131,7 +131,7 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
                 if (inEnter != null)
                 {
                     var removed = Temp.Remove(inEnter);
-                    TotalFoundTemp -= programsToRemove.Count;
+                    TotalFoundTemp--;
                 }
             }
 
