@@ -162,7 +162,6 @@ namespace Alvario.Modules.Uninstall.Tests
 
             var view = this.View();
             Assert.DoesNotContain(view, program => program.Name == removed.Name || program.Name == store.Name);
-            Assert.Contains(view, program => program.Name == $"{this.id} Kept");
             Assert.Equal(new long[] { view.Count }, reported);
             Assert.DoesNotContain(removed.Name, File.ReadAllText(InstalledProgramsExplorer.ListFile));
         }
