@@ -132,6 +132,35 @@ namespace Alvario.Modules.Uninstall.Tests
         }
 
         [Fact]
+        public void RefreshDropsWhatThePreviousScanStillHadQueued()
+        {
+            this.WriteEntry(Registry.CurrentUser, UninstallKey, "Once", new Dictionary<string, object> { ["DisplayName"] = $"{this.id} Once" });
+            var availablePrograms = (AvailableProgramsViewModel)this.container.Resolve<IAvailableProgramsViewModel>();
+            using var gate = new ManualResetEventSlim();
+            availablePrograms.Refresh();
+            DispatcherHelper.BeginInvoke(DispatcherPriority.Normal, gate.Wait, true);
+
+            // The first scan ends while the programs that it found wait behind the held UI thread.
+            var queued = false;
+            while (!queued)
+            {
+                Thread.Sleep(100);
+                lock (availablePrograms.Temp) queued = !availablePrograms.IsScanning && availablePrograms.Temp.Any(program => program.Name == $"{this.id} Once");
+            }
+
+            using var completed = new ManualResetEventSlim();
+            availablePrograms.ScanCompleted += (sender, e) =>
+            {
+                if (e.ShowAllItems && e.SesionId == 2) completed.Set();
+            };
+            availablePrograms.Refresh();
+            gate.Set();
+
+            Assert.True(completed.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Single(this.View(), program => program.Name == $"{this.id} Once");
+        }
+
+        [Fact]
         public void SelectedInstalledProgramMarksTheMatchByNameIgnoringCase()
         {
             this.WriteEntry(Registry.CurrentUser, UninstallKey, "Pick", new Dictionary<string, object> { ["DisplayName"] = $"{this.id} Pick" });

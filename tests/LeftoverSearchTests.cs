@@ -117,6 +117,7 @@ public class LeftoverSearchTests : IDisposable
     [Theory]
     [InlineData("2.0", false, "e2")] // the exact version, though of another platform
     [InlineData("2.5", true, "e3")] // 2.1 and 2.9 are nearest; of these, the same platform
+    [InlineData("2", false, "e1")] // no version to measure from: all entries; of these, the first of the same platform
     public async Task TracesComeFromTheBestEntryAndBringFolderContentsOnlyWithoutSamePublisher(string version, bool samePublisher, string expected)
     {
         var t = this.Program("LsT" + this.g, "LsT" + this.g, version);

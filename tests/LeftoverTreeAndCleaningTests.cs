@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,6 +11,7 @@ using Alvario.Infrastructure.Interfaces;
 using Alvario.Infrastructure.Uninstall;
 using Alvario.Infrastructure.Uninstall.Interfaces;
 using Alvario.Infrastructure.Uninstall.Leftovers;
+using Alvario.Modules.Logging.Loggers;
 using Alvario.Modules.Uninstall.ApplicationLeftovers;
 using Alvario.Modules.Uninstall.Explorer;
 using Alvario.Modules.Uninstall.InstalledProgram;
@@ -210,6 +212,33 @@ namespace Alvario.Modules.Uninstall.Tests
         }
 
         [Fact]
+        public void AKeyThatCannotBeDeletedIsLoggedAsAnError()
+        {
+            var program = Program("a");
+            this.Value("Locked", null);
+            var root = Tree(program, new ILeftoverItemModel[0], new[] { Item(program, this.key + @"\Locked") });
+            var log = LoggerBase<LoggersUm>.Current.LogFile;
+            var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+            var locked = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "registry", "CurrentUser", "software", this.id.ToLowerInvariant(), "locked");
+
+            // Immutable, its registry folder cannot be deleted, not even by root.
+            Chattr("+i", locked);
+            try
+            {
+                Clean(root, CancellationToken.None);
+            }
+            finally
+            {
+                Chattr("-i", locked);
+            }
+
+            Assert.True(this.Exists("Locked"));
+            var written = File.ReadAllText(log).Substring(logged);
+            Assert.Contains("ERROR Error in RemoveLeftover().", written);
+            Assert.DoesNotContain("Removed: ", written);
+        }
+
+        [Fact]
         public void ACancelledCleanIsInterruptedAndRemovesNothing()
         {
             var program = Program("a");
@@ -320,6 +349,11 @@ namespace Alvario.Modules.Uninstall.Tests
                 new LeftoversRegistryDisintegrator().RemoveLeftovers(root.Children.Where(child => child.TrashType == TrashType.Wow6432Key).ToList(), token),
                 new LeftoversFileSystemDisintegrator().RemoveLeftovers(root.Children.Where(child => child.TrashType == TrashType.File).ToList(), token),
             };
+        }
+
+        private static void Chattr(string flag, string path)
+        {
+            Process.Start(new ProcessStartInfo("chattr", $"{flag} \"{path}\"") { UseShellExecute = false })!.WaitForExit();
         }
 
         private static IEnumerable<ILeftoverItemHierarchicalModel> All(ILeftoverItemHierarchicalModel node)

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Alvario.Infrastructure.Uninstall;
 using Alvario.Modules.Uninstall.ApplicationUninstaller;
 using Alvario.Modules.Uninstall.InstalledProgram;
@@ -62,6 +64,21 @@ public class UninstallProgramTests : IDisposable
     }
 
     [Fact]
+    public async Task ASecondUninstallDoesNotWaitForTheFirstOnesUninstaller()
+    {
+        var uninstaller = new UninstallerWin32(null);
+        Assert.True(this.UninstallWin32("rm -rf \"$1\"", "1", uninstaller));
+        File.Delete(Path.Combine(this.folder, "uninstall.sh"));
+
+        // No uninstaller file this time, and an unrelated process starts while the tree is watched.
+        var second = Task.Run(() => this.UninstallWin32(null, "1", uninstaller));
+        Thread.Sleep(1000);
+        Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false })!.WaitForExit();
+
+        Assert.Same(second, await Task.WhenAny(second, Task.Delay(TimeSpan.FromSeconds(30))));
+    }
+
+    [Fact]
     public void StorePackageIsRemovedThroughPowerShell()
     {
         var package = "UninstallProgramTests" + Guid.NewGuid().ToString("N") + "_1.0.0.0_x64__8wekyb3d8bbwe";
@@ -93,9 +110,9 @@ public class UninstallProgramTests : IDisposable
 
     /// <summary>
     /// Writes the uninstall entry and an uninstaller script holding that body (none where it is null), which gets the
-    /// entry's folder as its argument, and uninstalls the program through the mapper.
+    /// entry's folder as its argument, and uninstalls the program through the mapper, or through the uninstaller given.
     /// </summary>
-    private bool UninstallWin32(string? uninstaller, string windowsInstaller)
+    private bool UninstallWin32(string? uninstaller, string windowsInstaller, ProgramUninstaller? programUninstaller = null)
     {
         var script = Path.Combine(this.folder, "uninstall.sh");
         if (uninstaller != null)
@@ -115,7 +132,7 @@ public class UninstallProgramTests : IDisposable
             "<value name=\"DisplayIcon\" type=\"string\">" + script + ",0</value>\n" +
             "</values>\n");
 
-        return this.mapper.Uninstall(new InstalledProgramModel
+        var model = new InstalledProgramModel
         {
             Id = this.id,
             Name = "UninstallProgramTests",
@@ -126,6 +143,7 @@ public class UninstallProgramTests : IDisposable
             WindowsInstaller = windowsInstaller,
             DisplayIcon = script + ",0",
             Types = UninstallTypes.Win32
-        });
+        };
+        return programUninstaller != null ? programUninstaller.UninstallProgram(model) : this.mapper.Uninstall(model);
     }
 }

@@ -119,9 +119,8 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
         }
 
         /// <summary>
-        /// '?' becomes '.', '*' is copied unchanged, and the listed metacharacters are escaped,
-        /// e.g. "App (x86) 1.0" gives "App \(x86\) 1\.0". Other characters such as '^', '$', '|'
-        /// and '\' pass through as they are.
+        /// '?' becomes '.', '*' becomes '.*', and the listed metacharacters are escaped,
+        /// e.g. "App (x86) 1.0" gives "App \(x86\) 1\.0".
         /// </summary>
         private string TranslateWildcardsToRegex(string s)
         {
@@ -133,7 +132,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         sb.Append(".");
                         break;
                     case '*':
-                        sb.Append("*");
+                        sb.Append(".*");
                         break;
                     case '.':
                     case '(':
@@ -143,6 +142,10 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                     case '{':
                     case '}':
                     case '+':
+                    case '^':
+                    case '$':
+                    case '|':
+                    case '\\':
                         sb.Append(@"\" + c.ToString());
                         break;
                     default:

@@ -116,7 +116,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                 string[] subKeys = regKey.GetSubKeyNames();
 
                 // DeleteSubKey throws when child keys exist, so keys with children need
-                // DeleteSubKeyTree.
+                // DeleteSubKeyTree. A failed delete throws on to the caller.
                 if (subKeys.Length > 0)
                 {
                     try
@@ -124,8 +124,10 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         basekey.DeleteSubKeyTree(keyName);
                         return true;
                     }
-                    catch
+                    finally
                     {
+                        regKey.Close();
+                        basekey.Close();
                     }
                 }
                 else
@@ -135,11 +137,12 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         basekey.DeleteSubKey(keyName);
                         return true;
                     }
-                    catch
+                    finally
                     {
+                        regKey.Close();
+                        basekey.Close();
                     }
                 }
-                regKey.Close();
             }
 
             basekey.Close();
@@ -162,16 +165,17 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
             if (regKey != null)
             {
 
+                // A failed delete throws on to the caller.
                 try
                 {
                     regKey.DeleteValue(value);
                     return true;
                 }
-                catch
+                finally
                 {
+                    regKey.Close();
+                    basekey.Close();
                 }
-
-                regKey.Close();
             }
             basekey.Close();
             return false;
@@ -193,7 +197,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         leftoversHierarchicalModel.Id.ValueName))
                     {
                         var removingResult = DeleteValue(leftoversHierarchicalModel.Id.Path, leftoversHierarchicalModel.Id.ValueName);
-                        // Recorded and logged as removed whatever DeleteValue returned.
+                        // A failed delete throws, and the catch below logs and records it.
                         explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
                         Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
                                 $@"Removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}""");

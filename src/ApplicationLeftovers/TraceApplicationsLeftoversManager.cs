@@ -90,8 +90,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                 string cleanName = ProgramNameParser.ClearProgramName(installedProgramModel.Name);
 
                 IEnumerable<ApplicationDataEntity> allApplicationsDataEntity = unitOfWorkLeftovers.GetAllApplicationDataEntityByApp(cleanName);
-                // This early return guarantees the version helpers below never see an empty
-                // sequence; GetWithNearestVersion calls First() and would throw otherwise.
+                // This early return keeps the version helpers below from an empty sequence.
                 if (allApplicationsDataEntity.Count() is 0)
                 {
                     return null;
@@ -173,24 +172,26 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
         }
 
         /// <summary>
-        /// An unparseable version string makes the Version constructor throw; the caller's catch
-        /// then turns that into null.
+        /// Entries whose version does not parse are left out; an installed version that does not
+        /// parse, or no parseable entry, leaves the caller with all entries for the name.
         /// </summary>
         private IEnumerable<ApplicationDataEntity> GetWithNearestVersion(IInstalledProgramModel installedProgramModel, IEnumerable<ApplicationDataEntity> applicationsData, CancellationToken cancellationToken)
         {
-            if (installedProgramModel.Version is null) // if version unknown, return all applications data
+            if (!Version.TryParse(installedProgramModel.Version, out Version installedProgramModelVersion)) // if version unknown or unreadable, return all applications data
             {
                 return applicationsData;
             }
 
-            Version installedProgramModelVersion = new Version(installedProgramModel.Version);
             List<KeyValuePair<Version, ApplicationDataEntity>> applicationDataVersions = new List<KeyValuePair<Version, ApplicationDataEntity>>();
 
             foreach (var applicationData in applicationsData)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                applicationDataVersions.Add(new KeyValuePair<Version, ApplicationDataEntity>(new Version(applicationData.AppVersion), applicationData));
+                if (Version.TryParse(applicationData.AppVersion, out Version applicationDataVersion))
+                {
+                    applicationDataVersions.Add(new KeyValuePair<Version, ApplicationDataEntity>(applicationDataVersion, applicationData));
+                }
             }
 
             // Candidates are ranked by absolute distance per component, Major first. Components
@@ -204,7 +205,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                 .ThenBy(applicationDataEntitiesVersion =>
                 Math.Abs(installedProgramModelVersion.Revision - applicationDataEntitiesVersion.Key.Revision)).ToList();
 
-            KeyValuePair<Version, ApplicationDataEntity> nearestByVersionApplicationData = orderedAppVersions.First();
+            KeyValuePair<Version, ApplicationDataEntity> nearestByVersionApplicationData = orderedAppVersions.FirstOrDefault();
 
             // Every entry tied with the nearest one is returned, not just the first. For installed
             // 2.5, both 2.1 and 2.9 are returned, with Minor distance 4 each, and 3.5 is dropped,

@@ -47,8 +47,10 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
 
             lock (this.synchronizeObject)
             {
-                // A fresh tree for each uninstall, so ids from an earlier run never count.
+                // A fresh tree and no main process for each uninstall, so ids from an earlier run
+                // never count.
                 this.processesTree = new Dictionary<int, bool>();
+                this.mainProcess = null;
             }
 
             this.proocessesTreeManualResetEvent = new ManualResetEvent(false);
@@ -84,6 +86,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
 
             createProcessWatcher.Dispose();
             createProcessWatcher1.Dispose();
+            this.mainProcess?.Dispose();
         }
 
         /// <summary>
@@ -93,6 +96,13 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
         /// </summary>
         protected override bool VerifyIfProgramIsInstalled(IInstalledProgramModel installedProgramModel)
         {
+            // Registry.GetValue rejects a key name without a valid root key, so an empty path
+            // is answered here.
+            if (string.IsNullOrEmpty(installedProgramModel.RegistryPath))
+            {
+                return false;
+            }
+
             if (installedProgramModel.WindowsInstaller == "0")
             {
                 var versionObj = Win32Registry.GetValue(installedProgramModel.RegistryPath, "DisplayVersion", null);
@@ -110,13 +120,6 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
             }
             else
             {
-                // Registry.GetValue rejects a key name without a valid root key, so an empty path
-                // is answered here.
-                if (string.IsNullOrEmpty(installedProgramModel.RegistryPath))
-                {
-                    return false;
-                }
-
                 return Win32Registry.GetValue(installedProgramModel.RegistryPath, "DisplayIcon", null) != null;
             }
 
@@ -251,9 +254,10 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                         return;
                     }
                 }
-            }
 
-            this.proocessesTreeManualResetEvent.Set();
+                // Set under the lock, so a child that joins meanwhile keeps its reset.
+                this.proocessesTreeManualResetEvent.Set();
+            }
         }
 
         /// <summary>

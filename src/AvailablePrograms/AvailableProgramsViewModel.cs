@@ -104,7 +104,10 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
                 var currentSesionId = NewSesion();
 
                 View.Clear();
-                Temp.Clear();
+                lock (Temp)
+                {
+                    Temp.Clear();
+                }
                 TotalFound = 0;
                 TotalFoundTemp = 0;
                 ScanProgressChange(currentSesionId);
@@ -121,17 +124,20 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
         {
             if (programsToRemove.Count == 0) return;
 
-            // Temp is updated on the calling thread, and View only on the dispatcher. A program
-            // matches only if both Name and Id are equal.
-            foreach (var programModel in programsToRemove)
+            // Temp is updated on the calling thread, under the lock that its other writers hold,
+            // and View only on the dispatcher. A program matches only if both Name and Id are equal.
+            lock (Temp)
             {
-                var inEnter = Temp.FirstOrDefault(item =>
-                    item.Name == programModel.Name && item.InstalledProgramModel.Id == programModel.Id);
-
-                if (inEnter != null)
+                foreach (var programModel in programsToRemove)
                 {
-                    var removed = Temp.Remove(inEnter);
-                    TotalFoundTemp--;
+                    var inEnter = Temp.FirstOrDefault(item =>
+                        item.Name == programModel.Name && item.InstalledProgramModel.Id == programModel.Id);
+
+                    if (inEnter != null)
+                    {
+                        var removed = Temp.Remove(inEnter);
+                        TotalFoundTemp--;
+                    }
                 }
             }
 
@@ -236,7 +242,7 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
                         {
                             try
                             {
-                                if (showItems == false) return;
+                                if (showItems == false || currentSesionId != sesionId) return;
 
                                 View.Add(item);
                                 TotalFoundTemp = View.Count;

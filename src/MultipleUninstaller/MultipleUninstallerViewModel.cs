@@ -98,11 +98,12 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
             this.CleanLeftoversCommand = new CommandModel(this.CleanLeftovers, this.CanCleanLeftovers);
             this.GoToSourceCommand = new CommandModel(this.GoToSource, this.CanGoToSource);
 
-            // Reads InstalledApplications, so it has to run after the copy above. If every
-            // selected program is broken, it already starts the leftover search from here.
-            this.InitializeApplicationsForMultipleUninstall();
             this.InitializeCancellationToken();
             this.InitializeUserSettings();
+            // Reads InstalledApplications, so it has to run after the copy above. If every
+            // selected program is broken, it already starts the leftover search from here, so
+            // the token and the settings are made first.
+            this.InitializeApplicationsForMultipleUninstall();
         }
 
         #endregion
@@ -704,8 +705,8 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
                         LeftoversDisintegratorResult registryRemovingResult = null;
                         LeftoversDisintegratorResult fileSystemRemovingResult = null;
                         UninstallerProgramAnalytics uninstallerProgramAnalytics = null;
-                        // An exception for one program is swallowed and the loop moves to the next
-                        // one. The finally block still records its analytics.
+                        // An exception for one program is recorded as an error and the loop moves
+                        // to the next one. The finally block still records its analytics.
                         try
                         {
                             var currentApplication = this.treeViewLeftoversManager.ApplicationFromLeftoversModel(programLeftoverModel);
@@ -770,7 +771,7 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
                         }
                         catch
                         {
-                            // ignored
+                            removesResults.Add(TaskResult.Error);
                         }
                         finally
                         {
