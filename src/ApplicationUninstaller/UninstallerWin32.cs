@@ -28,7 +28,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
         /// Set when every tracked process has ended, and reset while any is still running or a new
         /// child has just joined.
         /// </summary>
-        private ManualResetEvent proocessesTreeManualResetEvent;
+        private ManualResetEvent processesTreeManualResetEvent;
 
         /// <summary>
         /// Stays unset until the first creation event has been handled; deletion events block on it
@@ -53,7 +53,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                 this.mainProcess = null;
             }
 
-            this.proocessesTreeManualResetEvent = new ManualResetEvent(false);
+            this.processesTreeManualResetEvent = new ManualResetEvent(false);
             this.startProcessManualResetEvent = new ManualResetEvent(false);
 
             this.SetUninstallerDescriptionToWaitingForText(installedProgramModel.UninstallFileString);
@@ -63,29 +63,29 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
             createProcessWatcher.EventArrived += this.OnStartProcessWatchEventArrived;
             createProcessWatcher.Start();
 
-            var createProcessWatcher1 = new ManagementEventWatcher(new WqlEventQuery("__InstanceDeletionEvent", new System.TimeSpan(0, 0, 0, 0, 500), "TargetInstance ISA 'Win32_Process'"));
-            createProcessWatcher1.EventArrived += this.OnStopProcessWatchEventArrived;
-            createProcessWatcher1.Start();
+            var deleteProcessWatcher = new ManagementEventWatcher(new WqlEventQuery("__InstanceDeletionEvent", new System.TimeSpan(0, 0, 0, 0, 500), "TargetInstance ISA 'Win32_Process'"));
+            deleteProcessWatcher.EventArrived += this.OnStopProcessWatchEventArrived;
+            deleteProcessWatcher.Start();
 
             // The watchers are started first so children spawned by the uninstaller are seen; this
             // call returns only after the main process exits.
-            this.ProcessProgramUnisntalling();
+            this.ProcessProgramUninstalling();
             // Gives the watchers 3000 ms to deliver creation events for children before the tree
             // is first checked.
             Thread.Sleep(3000);
             this.RefreshProcessesTreeStatus();
             // Gives up after 600000 ms (10 minutes); the watchers are then stopped whether or not
             // tracked processes are still running.
-            var result = this.proocessesTreeManualResetEvent.WaitOne(600000);
+            this.processesTreeManualResetEvent.WaitOne(600000);
 
             createProcessWatcher.Stop();
-            createProcessWatcher1.Stop();
+            deleteProcessWatcher.Stop();
 
-            this.proocessesTreeManualResetEvent?.Dispose();
+            this.processesTreeManualResetEvent?.Dispose();
             this.startProcessManualResetEvent?.Dispose();
 
             createProcessWatcher.Dispose();
-            createProcessWatcher1.Dispose();
+            deleteProcessWatcher.Dispose();
             this.mainProcess?.Dispose();
         }
 
@@ -146,7 +146,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                     var newProcessId = System.Convert.ToInt32(e.NewEvent.Properties["ProcessID"].Value);
                     if (this.mainProcess != null)
                     {
-                        if (System.Convert.ToInt32(newProcessId) == this.mainProcess.Id)
+                        if (newProcessId == this.mainProcess.Id)
                         {
                             this.SetWaitingForText(System.Convert.ToString(e.NewEvent.Properties["ProcessName"].Value));
                         }
@@ -160,7 +160,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                         this.processesTree.Add(newProcessId, false);
                         // Keeps the waiter from seeing "all ended" before the new child has
                         // finished.
-                        this.proocessesTreeManualResetEvent.Reset();
+                        this.processesTreeManualResetEvent.Reset();
                         this.SetWaitingForText(System.Convert.ToString(e.NewEvent.Properties["ProcessName"].Value));
                     }
                 }
@@ -178,16 +178,16 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
         private void OnStopProcessWatchEventArrived(object sender, EventArrivedEventArgs e)
         {
             // Deletion events wait here until the first creation event has been handled.
-            var result = this.startProcessManualResetEvent.WaitOne();
+            this.startProcessManualResetEvent.WaitOne();
             lock (this.synchronizeObject)
             {
                 try
                 {
-                    var startedProcessId = System.Convert.ToInt32(e.NewEvent.Properties["ProcessID"].Value);
+                    var stoppedProcessId = System.Convert.ToInt32(e.NewEvent.Properties["ProcessID"].Value);
 
                     // The indexer adds ids that were never tracked, already marked as ended, so
                     // they never hold up the wait.
-                    this.processesTree[startedProcessId] = true;
+                    this.processesTree[stoppedProcessId] = true;
                     this.RefreshProcessesTreeStatus();
                 }
                 catch
@@ -200,14 +200,14 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
         /// Starts the uninstaller and blocks until the main process exits. If the start throws, the
         /// tree stays empty and the next refresh sets the event.
         /// </summary>
-        private void ProcessProgramUnisntalling()
+        private void ProcessProgramUninstalling()
         {
             try
             {
                 if (!File.Exists(this.currentInstalledProgramModel.UninstallFileString))
                 {
                     // No uninstaller file means nothing to wait for, so the wait returns at once.
-                    this.proocessesTreeManualResetEvent.Set();
+                    this.processesTreeManualResetEvent.Set();
                     return;
                 }
 
@@ -223,7 +223,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                     StartInfo = startProcessInfo
                 };
 
-                var result = process.Start();
+                process.Start();
 
                 lock (this.synchronizeObject)
                 {
@@ -250,13 +250,13 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                 {
                     if (this.processesTree[processId] == false)
                     {
-                        this.proocessesTreeManualResetEvent.Reset();
+                        this.processesTreeManualResetEvent.Reset();
                         return;
                     }
                 }
 
                 // Set under the lock, so a child that joins meanwhile keeps its reset.
-                this.proocessesTreeManualResetEvent.Set();
+                this.processesTreeManualResetEvent.Set();
             }
         }
 

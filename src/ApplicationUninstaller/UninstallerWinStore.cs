@@ -29,8 +29,8 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                         ps.Runspace = runspace;
                         // NameRaw is passed as the package to remove; errors from the cmdlet or
                         // runspace are swallowed.
-                        PowerShell powerShell = ps.AddCommand("Remove-AppxPackage").AddParameter("Package", installedProgramModel.NameRaw);
-                        var removeResult = ps.Invoke();
+                        ps.AddCommand("Remove-AppxPackage").AddParameter("Package", installedProgramModel.NameRaw);
+                        ps.Invoke();
                     }
                 }
             }
@@ -53,7 +53,7 @@ namespace Alvario.Modules.Uninstall.ApplicationUninstaller
                     using (PowerShell ps = PowerShell.Create())
                     {
                         ps.Runspace = runspace;
-                        PowerShell powerShell = ps.AddCommand("Get-AppxPackage").AddArgument(installedProgramModel.NameRaw);
+                        ps.AddCommand("Get-AppxPackage").AddArgument(installedProgramModel.NameRaw);
                         if (ps.Invoke().ToList().Count == 0)
                         {
                             return false;
