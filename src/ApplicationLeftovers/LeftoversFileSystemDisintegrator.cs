@@ -22,17 +22,17 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
         {
         }
 
-        public Task<LeftoversDisintegratorResult> Remove(List<ILeftoverItemHierarchicalModel> installedProgramViewModel, CancellationToken cancellationToken)
+        public Task<LeftoversDisintegratorResult> Remove(List<ILeftoverItemHierarchicalModel> leftoverItems, CancellationToken cancellationToken)
         {
-            return Task<LeftoversDisintegratorResult>.Factory.StartNew(() => this.RemoveLeftovers(installedProgramViewModel, cancellationToken));
+            return Task<LeftoversDisintegratorResult>.Factory.StartNew(() => this.RemoveLeftovers(leftoverItems, cancellationToken));
         }
 
-        public LeftoversDisintegratorResult RemoveLeftovers(List<ILeftoverItemHierarchicalModel> installedProgramViewModel, CancellationToken cancellationToken)
+        public LeftoversDisintegratorResult RemoveLeftovers(List<ILeftoverItemHierarchicalModel> leftoverItems, CancellationToken cancellationToken)
         {
-            var explorerLeftoversResult = new LeftoversDisintegratorResult();
+            var disintegratorResult = new LeftoversDisintegratorResult();
             try
             {
-                foreach (var leftoverItem in installedProgramViewModel)
+                foreach (var leftoverItem in leftoverItems)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Only items of TrashType.FileSystem are handled here.
@@ -59,7 +59,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                                 return;
                             }
 
-                            bool result = this.Remove(programLeftoversHierarchicalModel, explorerLeftoversResult);
+                            this.Remove(programLeftoversHierarchicalModel, disintegratorResult);
                         }
                         catch (Exception ex)
                         {
@@ -75,16 +75,16 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                 // result.
                 if (cancellationToken.IsCancellationRequested)
                 {
-                    explorerLeftoversResult.TaskResult = TaskResult.Interrupted;
-                    return explorerLeftoversResult;
+                    disintegratorResult.TaskResult = TaskResult.Interrupted;
+                    return disintegratorResult;
                 }
 
-                explorerLeftoversResult.TaskResult = TaskResult.Error;
-                return explorerLeftoversResult;
+                disintegratorResult.TaskResult = TaskResult.Error;
+                return disintegratorResult;
             }
 
-            explorerLeftoversResult.TaskResult = TaskResult.Completed;
-            return explorerLeftoversResult;
+            disintegratorResult.TaskResult = TaskResult.Completed;
+            return disintegratorResult;
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
         /// Returns true when the item was deleted or its deletion failed and was recorded. It
         /// returns false when the item is unchecked, missing, or a traced folder that is not empty.
         /// </summary>
-        private bool Remove(ProgramLeftoversHierarchicalModel leftoversHierarchicalModel, LeftoversDisintegratorResult explorerLeftoversResult)
+        private bool Remove(ProgramLeftoversHierarchicalModel leftoversHierarchicalModel, LeftoversDisintegratorResult disintegratorResult)
         {
             if (!leftoversHierarchicalModel.IsChecked.HasValue || !leftoversHierarchicalModel.IsChecked.Value)
             {
@@ -128,8 +128,8 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                     {
                         file.Delete();
                         LoggerBase<LoggersUm>.Current.LogInfo($"Removed file: {traceMessageInfo}'{leftoversHierarchicalModel.Id.Id}'");
-                        explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
-                        this.TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, explorerLeftoversResult);
+                        disintegratorResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                        this.TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, disintegratorResult);
                         return true;
                     }
                 }
@@ -146,8 +146,8 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         {
                             directory.Delete();
                             LoggerBase<LoggersUm>.Current.LogInfo($"Removed directory: {traceMessageInfo}'{leftoversHierarchicalModel.Id.Id}'");
-                            explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
-                            this.TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, explorerLeftoversResult);
+                            disintegratorResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                            this.TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, disintegratorResult);
                             return true;
                         }
                     }
@@ -167,9 +167,9 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                 }
 
                 // The failed item is still listed so the caller can deal with it after a reboot.
-                explorerLeftoversResult.RemoveAfterReboot = true;
+                disintegratorResult.RemoveAfterReboot = true;
 
-                explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                disintegratorResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
 
                 return true;
             }
@@ -180,7 +180,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
         /// Recurses upward, one level per call. It stops at the first parent that is forbidden,
         /// missing, non-empty or fails to delete, and errors end the walk silently.
         /// </summary>
-        private void TryDeleteParentIfEmpty(string path, LeftoversDisintegratorResult explorerLeftoversResult)
+        private void TryDeleteParentIfEmpty(string path, LeftoversDisintegratorResult disintegratorResult)
         {
             try
             {
@@ -206,10 +206,10 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                     var directory = new DirectoryInfo(parent);
                     directory.Delete();
                     // Each removed parent is reported as a separate folder leftover.
-                    explorerLeftoversResult.ProgramLeftovers.Add(new ProgramLeftoversHierarchicalModel(TrashType.Folder, new Alvario.Common.Uninstall.Leftovers.LeftoverItemModel(parent, parent, false, null)));
+                    disintegratorResult.ProgramLeftovers.Add(new ProgramLeftoversHierarchicalModel(TrashType.Folder, new Alvario.Common.Uninstall.Leftovers.LeftoverItemModel(parent, parent, false, null)));
                     LoggerBase<LoggersUm>.Current.LogInfo($"Removed directory: {parent}");
 
-                    this.TryDeleteParentIfEmpty(parent, explorerLeftoversResult);
+                    this.TryDeleteParentIfEmpty(parent, disintegratorResult);
                 }
             }
             catch

@@ -21,19 +21,19 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
     /// </summary>
     public class LeftoversRegistryDisintegrator
     {
-        public Task<LeftoversDisintegratorResult> Remove(List<ILeftoverItemHierarchicalModel> installedProgramViewModel, CancellationToken cancellationToken)
+        public Task<LeftoversDisintegratorResult> Remove(List<ILeftoverItemHierarchicalModel> leftoverItems, CancellationToken cancellationToken)
         {
             // The token is not passed to StartNew, so the task always starts and cancellation is
             // seen only inside RemoveLeftovers.
-            return Task<LeftoversDisintegratorResult>.Factory.StartNew(() => RemoveLeftovers(installedProgramViewModel, cancellationToken));
+            return Task<LeftoversDisintegratorResult>.Factory.StartNew(() => RemoveLeftovers(leftoverItems, cancellationToken));
         }
 
-        public LeftoversDisintegratorResult RemoveLeftovers(List<ILeftoverItemHierarchicalModel> installedProgramViewModel, CancellationToken cancellationToken)
+        public LeftoversDisintegratorResult RemoveLeftovers(List<ILeftoverItemHierarchicalModel> leftoverItems, CancellationToken cancellationToken)
         {
-            LeftoversDisintegratorResult explorerLeftoversResult = new LeftoversDisintegratorResult();
+            LeftoversDisintegratorResult disintegratorResult = new LeftoversDisintegratorResult();
             try
             {
-                foreach (ILeftoverItemHierarchicalModel rootItem in installedProgramViewModel)
+                foreach (ILeftoverItemHierarchicalModel rootItem in leftoverItems)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     if (rootItem.TrashType != TrashType.Registry)
@@ -54,7 +54,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                             if (!item.IsChecked.HasValue || !item.IsChecked.Value)
                                 return;
 
-                            bool result = RemoveLeftover(leftoversHierarchicalModel, explorerLeftoversResult);
+                            RemoveLeftover(leftoversHierarchicalModel, disintegratorResult);
                         }
                         catch (Exception exception)
                         {
@@ -70,20 +70,20 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                 if (cancellationToken.IsCancellationRequested)
                 {
                     Logging.LoggerBase<Logging.LoggersUm>.Current.LogError("RemoveLeftovers", exception);
-                    explorerLeftoversResult.TaskResult = TaskResult.Interrupted;
-                    return explorerLeftoversResult;
+                    disintegratorResult.TaskResult = TaskResult.Interrupted;
+                    return disintegratorResult;
                 }
                 else
                 {
                     Logging.LoggerBase<Logging.LoggersUm>.Current.LogError("RemoveLeftovers", exception);
-                    explorerLeftoversResult.TaskResult = TaskResult.Error;
-                    return explorerLeftoversResult;
+                    disintegratorResult.TaskResult = TaskResult.Error;
+                    return disintegratorResult;
                 }
             }
 
             // Completed is reported even if some items failed. Those failures are only logged.
-            explorerLeftoversResult.TaskResult = TaskResult.Completed;
-            return explorerLeftoversResult;
+            disintegratorResult.TaskResult = TaskResult.Completed;
+            return disintegratorResult;
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
             return false;
         }
 
-        private bool RemoveLeftover(ProgramLeftoversHierarchicalModel leftoversHierarchicalModel, LeftoversDisintegratorResult explorerLeftoversResult)
+        private bool RemoveLeftover(ProgramLeftoversHierarchicalModel leftoversHierarchicalModel, LeftoversDisintegratorResult disintegratorResult)
         {
             if (!leftoversHierarchicalModel.IsChecked.HasValue || !leftoversHierarchicalModel.IsChecked.Value)
                 return false;
@@ -196,14 +196,14 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         leftoversHierarchicalModel.Id.Path,
                         leftoversHierarchicalModel.Id.ValueName))
                     {
-                        var removingResult = DeleteValue(leftoversHierarchicalModel.Id.Path, leftoversHierarchicalModel.Id.ValueName);
+                        DeleteValue(leftoversHierarchicalModel.Id.Path, leftoversHierarchicalModel.Id.ValueName);
                         // A failed delete throws, and the catch below logs and records it.
-                        explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                        disintegratorResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
                         Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
                                 $@"Removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}""");
                         // The value name is appended so that GetParentPath yields the value's own
                         // key, and that key is deleted if the value was its last entry.
-                        TryDeleteParentIfEmpty($@"{leftoversHierarchicalModel.Id.Path}\{leftoversHierarchicalModel.Id.ValueName}", explorerLeftoversResult);
+                        TryDeleteParentIfEmpty($@"{leftoversHierarchicalModel.Id.Path}\{leftoversHierarchicalModel.Id.ValueName}", disintegratorResult);
                         return true;
                     }
                 }
@@ -214,11 +214,11 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                     if ((!leftoversHierarchicalModel.Id.IsFromTrace && RegistryHelper.RegistryKeyExists(leftoversHierarchicalModel.Id.Path)) ||
                         (leftoversHierarchicalModel.Id.IsFromTrace && RegistryHelper.RegistryKeyExists(leftoversHierarchicalModel.Id.Path) && RegistryHelper.RegistryKeyIsEmpty(leftoversHierarchicalModel.Id.Path)))
                     {
-                        var removingResult = DeleteKey(leftoversHierarchicalModel.Id.Path);
-                        explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                        DeleteKey(leftoversHierarchicalModel.Id.Path);
+                        disintegratorResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
                         Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
                                 $@"Removed: {tracingMark}""{leftoversHierarchicalModel.Id.Id}""");
-                        TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, explorerLeftoversResult);
+                        TryDeleteParentIfEmpty(leftoversHierarchicalModel.Id.Path, disintegratorResult);
                         return true;
                     }
                 }
@@ -247,7 +247,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                         break;
                 }
 
-                explorerLeftoversResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
+                disintegratorResult.ProgramLeftovers.Add(leftoversHierarchicalModel);
                 return false;
             }
 
@@ -260,7 +260,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
         /// The walk stops at the first non-empty or missing key, at the hive, or silently on any
         /// exception.
         /// </summary>
-        private void TryDeleteParentIfEmpty(string path, LeftoversDisintegratorResult explorerLeftoversResult)
+        private void TryDeleteParentIfEmpty(string path, LeftoversDisintegratorResult disintegratorResult)
         {
             try
             {
@@ -271,13 +271,13 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                     {
                         if (RegistryHelper.RegistryKeyIsEmpty(parentPath))
                         {
-                            var result = DeleteKey(parentPath);
-                            explorerLeftoversResult.ProgramLeftovers.Add(new ProgramLeftoversHierarchicalModel(TrashType.RegistryKey, new LeftoverItemModel(parentPath, parentPath, false, null)));
+                            DeleteKey(parentPath);
+                            disintegratorResult.ProgramLeftovers.Add(new ProgramLeftoversHierarchicalModel(TrashType.RegistryKey, new LeftoverItemModel(parentPath, parentPath, false, null)));
 
                             Logging.LoggerBase<Logging.LoggersUm>.Current.LogInfo(
                                     $@"Removed: {parentPath}"
                                     );
-                            TryDeleteParentIfEmpty(parentPath, explorerLeftoversResult);
+                            TryDeleteParentIfEmpty(parentPath, disintegratorResult);
                         }
                     }
                 }
