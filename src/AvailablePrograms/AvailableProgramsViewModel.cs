@@ -116,7 +116,7 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
 
                 // The task is not awaited. Items arrive later through
                 // GetInstalledProgramRangeCompleted events.
-                var installedProgramsTask = installedProgramsExplorer.GetInstalledPrograms(currentSesionId);
+                installedProgramsExplorer.GetInstalledPrograms(currentSesionId);
             }, true);
         }
 
@@ -130,12 +130,12 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
             {
                 foreach (var programModel in programsToRemove)
                 {
-                    var inEnter = Temp.FirstOrDefault(item =>
+                    var matchingProgram = Temp.FirstOrDefault(item =>
                         item.Name == programModel.Name && item.InstalledProgramModel.Id == programModel.Id);
 
-                    if (inEnter != null)
+                    if (matchingProgram != null)
                     {
-                        var removed = Temp.Remove(inEnter);
+                        Temp.Remove(matchingProgram);
                         TotalFoundTemp--;
                     }
                 }
@@ -145,12 +145,12 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
             {
                 foreach (var programModel in programsToRemove)
                 {
-                    var inEnter = View.FirstOrDefault(item =>
+                    var matchingProgram = View.FirstOrDefault(item =>
                         item.Name == programModel.Name && item.InstalledProgramModel.Id == programModel.Id);
 
-                    if (inEnter != null)
+                    if (matchingProgram != null)
                     {
-                        var removed = View.Remove(inEnter);
+                        View.Remove(matchingProgram);
                     }
                 }
             }, true);
@@ -191,16 +191,16 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
             {
                 // Matches by name, ignoring case, and skips items with no model. The first match
                 // is marked selected; null if none.
-                var inEnter = Temp.FirstOrDefault(item =>
+                var matchingProgram = Temp.FirstOrDefault(item =>
                 {
                     if (item.InstalledProgramModel == null) return false;
                     return item.InstalledProgramModel.Name.Equals(installedProgramModel.Name,
                         StringComparison.OrdinalIgnoreCase);
                 });
 
-                if (inEnter != null) inEnter.IsSelectedItem = true;
+                if (matchingProgram != null) matchingProgram.IsSelectedItem = true;
 
-                return inEnter;
+                return matchingProgram;
             }
         }
 
@@ -223,7 +223,7 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
             // Refresh can start during the loop.
             if (currentSesionId != sesionId) return;
 
-            var result = Parallel.ForEach(installedProgramModels,
+            Parallel.ForEach(installedProgramModels,
                 (installedProgramModel, loopState) =>
                 {
                     if (currentSesionId != sesionId) return;
@@ -287,7 +287,7 @@ namespace Alvario.Modules.Uninstall.AvailablePrograms
                             ScanCompletedInvoke(eventArgs.SesionId, TotalFound, true);
 
                     GC.Collect();
-                    var bSuccess = GC.WaitForFullGCComplete();
+                    GC.WaitForFullGCComplete();
                     GC.Collect();
                     break;
                 case ExplorerState.RemoveUninstallObjectRangeCompleted:
