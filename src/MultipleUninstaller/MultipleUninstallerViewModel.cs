@@ -523,9 +523,9 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
             var analytics = new UninstallerProgramAnalytics(installedApplicationViewModel);
             analytics.UninstallStarted();
 
-            var unistallted = this.uninstallTypeMapper.Uninstall(installedApplicationViewModel.InstalledProgramModel);
+            var uninstalled = this.uninstallTypeMapper.Uninstall(installedApplicationViewModel.InstalledProgramModel);
 
-            if (unistallted)
+            if (uninstalled)
             {
                 installedApplicationViewModel.IsRemoved = true;
                 analytics.UninstallCompleted();
@@ -550,7 +550,7 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
                         var window = this.container.Resolve<IBlockMultipleUninstallerView>();
                         window.DataContext = blockWindowsViewModel;
 
-                        var showDialog = window.ShowDialog();
+                        window.ShowDialog();
                     }, true);
 
                 // Closed asks the window to close. The remaining programs stop at the next token
@@ -631,9 +631,8 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
                     {
                         var multiUninstallerStatesDictionary = new Dictionary<IInstalledProgramViewModel, InstalledApplicationEventType>();
 
-                        foreach (var selectedApplication in this.SelectedForMultipleUninstall)
+                        foreach (var application in this.SelectedForMultipleUninstall)
                         {
-                            var application = selectedApplication;
                             // A store app counts as gone once removed. A Win32 app counts as gone
                             // only after its leftovers are Completed. Any other removed program
                             // gets the SmallLeftoversClean label instead. Programs not removed are
@@ -901,11 +900,11 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
 
                         var registryLeftoversTask = collector.GetRegistryLeftovers(this.cancellationToken);
                         registryLeftoversTask.ContinueWith(
-                            fileSystemTaskResult =>
+                            registryTaskResult =>
                                 {
-                                    if (fileSystemTaskResult.Result.Leftovers.Count > 0)
+                                    if (registryTaskResult.Result.Leftovers.Count > 0)
                                     {
-                                        var newApplicationRootLeftoversList = this.treeViewLeftoversManager.FillTreeViewForRegistry(fileSystemTaskResult.Result.Leftovers);
+                                        this.treeViewLeftoversManager.FillTreeViewForRegistry(registryTaskResult.Result.Leftovers);
 
                                         DispatcherHelper.BeginInvoke(
                                             DispatcherPriority.Normal,
@@ -929,9 +928,8 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
                             fileSystemLeftoverTask.Result.TaskResult != TaskResult.Interrupted && registryLeftoversTask.Result.TaskResult != TaskResult.Interrupted ?
                             TaskResult.Completed : TaskResult.Interrupted;
 
-                        foreach (var applicationsRootLeftoversTreeItem in this.treeViewLeftoversManager.CurrentTreeViewItems())
+                        foreach (var currentTreeViewItem in this.treeViewLeftoversManager.CurrentTreeViewItems())
                         {
-                            var currentTreeViewItem = applicationsRootLeftoversTreeItem;
                             // Roots with no program view model get no analytics.
                             var currentAnalytics = analyticses.FirstOrDefault(
                                 item =>
@@ -1071,9 +1069,8 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller
         /// </summary>
         private bool ThreadStartUninstall()
         {
-            foreach (var selectedApplication in this.SelectedForMultipleUninstall)
+            foreach (var application in this.SelectedForMultipleUninstall)
             {
-                var application = selectedApplication;
                 this.cancellationToken.ThrowIfCancellationRequested();
                 this.CurrentWorkingItem = this.treeViewLeftoversManager.LeftoversModelFromApplication(application);
 
