@@ -74,7 +74,7 @@ namespace Alvario.Modules.Uninstall.Utilities
                 {
                 }
 
-                Process? proc = Process.Start("regedit.exe");
+                Process.Start("regedit.exe");
             }
             catch
             {
@@ -91,7 +91,7 @@ namespace Alvario.Modules.Uninstall.Utilities
             }
             else if(File.Exists(itemToOpen))
             {
-                Process? process = Process.Start("explorer.exe", $"/select, {itemToOpen}");
+                Process.Start("explorer.exe", $"/select, {itemToOpen}");
             }
         }
     }

@@ -52,7 +52,7 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller.Analytics
 
             // The Started, Completed and CleanupCompleted events all report the count of removed
             // programs. Only MultiUninstallStarted reports the total selected.
-            AnalyticsTracker.Current.SendEvent(ScreensAnalytics.UninstallAppsLoadings, CategoryAnalytics.Uninstall, ActionAnalytics.MultiUninstallCleanupStarted, "RemoveProgramsMultiple", (long)successCleanupUninstallations);
+            AnalyticsTracker.Current.SendEvent(ScreensAnalytics.UninstallAppsLoadings, CategoryAnalytics.Uninstall, ActionAnalytics.MultiUninstallCleanupStarted, "RemoveProgramsMultiple", successCleanupUninstallations);
         }
 
         public void MultiUninstallCompleted(List<IInstalledProgramViewModel> selectedForMultipleUninstall)
@@ -68,7 +68,7 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller.Analytics
                 LoggersUm.Current.LogInfo("Exception on gathering statistic in UninstallerProgramAnalytics.cs", ex);
             }
 
-            AnalyticsTracker.Current.SendEvent(ScreensAnalytics.UninstallAppsLoadings, CategoryAnalytics.Uninstall, ActionAnalytics.MultiUninstallCompleted, "RemoveProgramsMultiple", (long)successUninstallations);
+            AnalyticsTracker.Current.SendEvent(ScreensAnalytics.UninstallAppsLoadings, CategoryAnalytics.Uninstall, ActionAnalytics.MultiUninstallCompleted, "RemoveProgramsMultiple", successUninstallations);
         }
 
         public void MultiUninstallStarted(List<IInstalledProgramViewModel> selectedForMultipleUninstall)
@@ -83,7 +83,7 @@ namespace Alvario.Modules.Uninstall.MultipleUninstaller.Analytics
             {
                 LoggersUm.Current.LogInfo("Exception on gathering statistic in UninstallerProgramAnalytics.cs", ex);
             }
-            AnalyticsTracker.Current.SendEvent(ScreensAnalytics.UninstallAppsLoadings, CategoryAnalytics.Uninstall, ActionAnalytics.MultiUninstallStarted, "RemoveProgramsMultiple", (long)totalUninstallations);
+            AnalyticsTracker.Current.SendEvent(ScreensAnalytics.UninstallAppsLoadings, CategoryAnalytics.Uninstall, ActionAnalytics.MultiUninstallStarted, "RemoveProgramsMultiple", totalUninstallations);
         }
     }
 }
