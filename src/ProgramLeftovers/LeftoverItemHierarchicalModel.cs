@@ -176,9 +176,9 @@ public class LeftoverItemHierarchicalModel: ViewModelBase, ILeftoverItemHierarch
     public void Sort(
         Func<ILeftoverItemHierarchicalModel,
         object> keySelector,
-        SortEnum enumr)
+        SortEnum sortOrder)
     {
-        switch (enumr)
+        switch (sortOrder)
         {
             
             case SortEnum.ByAscending:
@@ -188,13 +188,13 @@ public class LeftoverItemHierarchicalModel: ViewModelBase, ILeftoverItemHierarch
                 this.Children.SortDescending(keySelector);
                 break;
             default :
-                throw new ArgumentOutOfRangeException(nameof(enumr),
-                    enumr, null);
+                throw new ArgumentOutOfRangeException(nameof(sortOrder),
+                    sortOrder, null);
         }
 
         foreach(var child in this.Children)
         {
-            child.Sort(keySelector, enumr);
+            child.Sort(keySelector, sortOrder);
         }
     }
 

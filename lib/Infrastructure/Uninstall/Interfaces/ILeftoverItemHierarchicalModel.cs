@@ -29,7 +29,7 @@ public interface ILeftoverItemHierarchicalModel
 
     void SetIsChecked(bool? value, bool updateChildren, bool updateParent);
 
-    void Sort(Func<ILeftoverItemHierarchicalModel, object> keySelector, SortEnum enumr);
+    void Sort(Func<ILeftoverItemHierarchicalModel, object> keySelector, SortEnum sortOrder);
 
     void VerifyCheckState();
 }
