@@ -20,7 +20,7 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
     /// </summary>
     public class TraceApplicationsLeftoversManager : IDisposable
     {
-        #region Сonstructors
+        #region Constructors
         public TraceApplicationsLeftoversManager()
         {
             // The databases are read from a folder under the machine-wide application data
@@ -115,14 +115,14 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
                     return allApplicationsDataEntitiesWithMatchedVersion.First();
                 }
 
-                IEnumerable<ApplicationDataEntity> allApplicationsDataEntitiesWithMatchedBitCapcity = MatchBitCapacity(installedProgramModel, allApplicationsDataEntitiesWithMatchedVersion, cancellationToken);
+                IEnumerable<ApplicationDataEntity> allApplicationsDataEntitiesWithMatchedBitCapacity = MatchBitCapacity(installedProgramModel, allApplicationsDataEntitiesWithMatchedVersion, cancellationToken);
 
-                if (allApplicationsDataEntitiesWithMatchedBitCapcity.Count() is 0)
+                if (allApplicationsDataEntitiesWithMatchedBitCapacity.Count() is 0)
                 {
                     return allApplicationsDataEntitiesWithMatchedVersion.First();
                 }
 
-                return allApplicationsDataEntitiesWithMatchedBitCapcity.First();
+                return allApplicationsDataEntitiesWithMatchedBitCapacity.First();
             }
             catch
             {
