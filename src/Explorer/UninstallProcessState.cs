@@ -1,8 +1,3 @@
-#region
-
-
-#endregion
-
 namespace Alvario.Modules.Uninstall.Explorer
 {
     /// <summary>

@@ -4,10 +4,6 @@ using System.Reflection;
 
 namespace Alvario.Modules.Uninstall.Utilities;
 
-using System;
-using System.IO;
-using System.Reflection;
-
 internal class MyAssemblyResolver
 {
     private static readonly Assembly attachedAssembly;
