@@ -137,10 +137,10 @@ namespace Alvario.Modules.Uninstall.ApplicationLeftovers
 
             try
             {
-                IEnumerable<ILeftoverItemModel> foundedTracedData = tracedLeftoversDataParser.GetTracedInfo();
+                IEnumerable<ILeftoverItemModel> foundTracedData = tracedLeftoversDataParser.GetTracedInfo();
 
                 // At first, need validate before insert childs data, because some checks need before insert childs data
-                IEnumerable<ILeftoverItemModel> validatedData = tracedLeftoversDataParser.ValidateItems(foundedTracedData);
+                IEnumerable<ILeftoverItemModel> validatedData = tracedLeftoversDataParser.ValidateItems(foundTracedData);
 
                 IEnumerable<ILeftoverItemModel> validatedAndFinalData = validatedData;
                 // Child entries are added only when no other installed program has the same
